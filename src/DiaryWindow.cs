@@ -207,6 +207,8 @@ namespace CalleRix
                 throw new IOException("The diary profile must be a local application directory, not a directory link.");
             }
             Directory.CreateDirectory(directory);
+            // Windows access rules exist only on Windows; elsewhere the folder is only created.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) { return; }
             DirectorySecurity security = new DirectorySecurity();
             // This turns off inheritance and drops inherited rules. Only the current user, SYSTEM
             // and Administrators keep access.
@@ -264,7 +266,7 @@ namespace CalleRix
         {
             if (string.Equals(value, "mailto:support@ixdavex.com", StringComparison.OrdinalIgnoreCase))
             {
-                try { Process.Start(new ProcessStartInfo(value) { UseShellExecute = true }); } catch (Win32Exception) { }
+                try { OpenExternal(value); } catch (Win32Exception) { }
                 return;
             }
             Uri uri;
@@ -280,8 +282,19 @@ namespace CalleRix
                           uri.AbsolutePath.StartsWith(uri.Host == "www.pexels.com"
                           ? "/search/" : "/s/photos/", StringComparison.Ordinal));
             if (!allowed) { return; }
-            try { Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true }); }
+            try { OpenExternal(uri.AbsoluteUri); }
             catch (Win32Exception) { }
+        }
+
+        /// <summary>
+        /// Opens an address with the user's default handler. Off Windows that is xdg-open, because
+        /// Mono's shell execute starts no handler there.
+        /// </summary>
+        internal static void OpenExternal(string address)
+        {
+            Process.Start(Environment.OSVersion.Platform == PlatformID.Win32NT
+                ? new ProcessStartInfo(address) { UseShellExecute = true }
+                : new ProcessStartInfo("xdg-open", address) { UseShellExecute = false });
         }
 
         static bool IsLocal(string value)
@@ -339,7 +352,7 @@ namespace CalleRix
                         (uri.Host != "rzp.io" && uri.Host != "pages.razorpay.com" &&
                          uri.Host != "razorpay.com"))
                     { throw new InvalidOperationException("Invalid checkout URL."); }
-                    Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
+                    OpenExternal(uri.AbsoluteUri);
                     Reply(id, new { opened = true }, null);
                     return;
                 }

@@ -91,7 +91,7 @@ namespace CalleRix
 
         private async Task BindAccount(string requestedEmail)
         {
-            using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, "https://www.googleapis.com/drive/v3/about?fields=user(emailAddress)"))
+            using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, Endpoint("https://www.googleapis.com/drive/v3/about?fields=user(emailAddress)")))
             {
                 request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", accessToken);
                 using (HttpResponseMessage response = await http.SendAsync(request))
@@ -162,6 +162,16 @@ namespace CalleRix
             return codes[0];
         }
 
+        /// <summary>
+        /// DIARY_GOOGLE_ENDPOINT, when set to a server such as http://127.0.0.1:8765, takes the place
+        /// of Google's server in an address; the path and query stay.
+        /// </summary>
+        private static string Endpoint(string address)
+        {
+            string server = Environment.GetEnvironmentVariable("DIARY_GOOGLE_ENDPOINT");
+            return string.IsNullOrEmpty(server) ? address : server.TrimEnd('/') + address.Substring(address.IndexOf('/', 8));
+        }
+
         private string ClientSecret()
         {
             using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("GoogleDesktopClient"))
@@ -182,7 +192,7 @@ namespace CalleRix
             // The secret is added to the caller's dictionary on every exchange.
             fields["client_id"] = ClientId; fields["client_secret"] = ClientSecret();
             using (FormUrlEncodedContent body = new FormUrlEncodedContent(fields))
-            using (HttpResponseMessage response = await http.PostAsync("https://oauth2.googleapis.com/token", body))
+            using (HttpResponseMessage response = await http.PostAsync(Endpoint("https://oauth2.googleapis.com/token"), body))
             {
                 string text = await response.Content.ReadAsStringAsync();
                 // Replies over 65536 characters are rejected before parsing, matching
@@ -253,8 +263,7 @@ namespace CalleRix
                     // login_hint is sent only for emails shorter than 320 characters.
                     if (!string.IsNullOrEmpty(accountEmail) && accountEmail.Length < 320) parameters["login_hint"] = accountEmail;
                     string query = ""; foreach (var pair in parameters) query += (query.Length==0?"":"&") + Uri.EscapeDataString(pair.Key)+"="+Uri.EscapeDataString(pair.Value);
-                    ProcessStartInfo start = new ProcessStartInfo("https://accounts.google.com/o/oauth2/v2/auth?" + query);
-                    start.UseShellExecute = true; Process.Start(start);
+                    DiaryWindow.OpenExternal(Endpoint("https://accounts.google.com/o/oauth2/v2/auth") + "?" + query);
                     // One three-minute deadline covers all connections together, not each one.
                     DateTime deadline = DateTime.UtcNow.AddMinutes(3); string incoming = null;
                     while (incoming == null)
