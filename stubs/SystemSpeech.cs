@@ -9,7 +9,7 @@ using System.Threading;
 
 namespace System.Speech.Recognition
 {
-    public enum RecognizeMode { Single, Multiple }
+    public enum RecognizeMode { Multiple = 1 }
 
     public class Grammar { }
 
