@@ -41,7 +41,9 @@ namespace CalleRix
         string lastNotice = "";
 
         const int FolderLimit = 150 * 1024 * 1024;
-        const string SnapshotName = @"\Amvr-[A-Za-z0-9_-]{1,200}\.json\z";
+        // Windows access rules exist only on Windows; elsewhere files and folders keep the user's defaults.
+        static readonly bool Windows = Environment.OSVersion.Platform == PlatformID.Win32NT;
+        const string SnapshotName = @"\Asolveren-[A-Za-z0-9_-]{1,200}\.json\z";
 
         public DiaryWindow() : this(System.IO.Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
@@ -207,8 +209,7 @@ namespace CalleRix
                 throw new IOException("The diary profile must be a local application directory, not a directory link.");
             }
             Directory.CreateDirectory(directory);
-            // Windows access rules exist only on Windows; elsewhere the folder is only created.
-            if (Environment.OSVersion.Platform != PlatformID.Win32NT) { return; }
+            if (!Windows) { return; }
             DirectorySecurity security = new DirectorySecurity();
             // This turns off inheritance and drops inherited rules. Only the current user, SYSTEM
             // and Administrators keep access.
@@ -244,10 +245,11 @@ namespace CalleRix
 
         static void WritePrivateExport(string path, byte[] data)
         {
-            // FileMode.CreateNew fails if the path already exists, and the access rules are
-            // applied at creation, so the content never sits in a file with inherited permissions.
-            using (var stream = new FileStream(path, FileMode.CreateNew, FileSystemRights.Write,
-                FileShare.None, 4096, FileOptions.None, PrivateFileSecurity()))
+            // FileMode.CreateNew fails if the path already exists, and on Windows the access rules
+            // are applied at creation, so the content never sits in a file with inherited permissions.
+            using (var stream = Windows ? new FileStream(path, FileMode.CreateNew, FileSystemRights.Write,
+                FileShare.None, 4096, FileOptions.None, PrivateFileSecurity())
+                : new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
                 stream.Write(data, 0, data.Length);
                 // Flushing to disk before the caller swaps the file in keeps a crash from leaving
@@ -292,7 +294,7 @@ namespace CalleRix
         /// </summary>
         internal static void OpenExternal(string address)
         {
-            Process.Start(Environment.OSVersion.Platform == PlatformID.Win32NT
+            Process.Start(Windows
                 ? new ProcessStartInfo(address) { UseShellExecute = true }
                 : new ProcessStartInfo("xdg-open", address) { UseShellExecute = false });
         }
@@ -503,7 +505,7 @@ namespace CalleRix
                             // File.Replace can carry the replaced file's security and attributes
                             // over to the new file, so the private access rules and the
                             // no-indexing flag are applied again afterwards.
-                            File.SetAccessControl(dialog.FileName, PrivateFileSecurity());
+                            if (Windows) { File.SetAccessControl(dialog.FileName, PrivateFileSecurity()); }
                             File.SetAttributes(dialog.FileName,
                                 File.GetAttributes(dialog.FileName) | FileAttributes.NotContentIndexed);
                         }

@@ -131,6 +131,14 @@ namespace CalleRix
             }
         }
 
+        /// <summary>Presses keys in the window with this title once it shows, as a user would.</summary>
+        internal static void Press(string title, string keys)
+        {
+            string window = Run("xdotool", "search --sync --onlyvisible --name \"^" + title + "$\"");
+            Run("xdotool", "windowfocus --sync " + window);
+            Run("xdotool", "key --delay 300 " + keys);
+        }
+
         internal static void Stop(Process other)
         {
             if (!other.HasExited) { other.Kill(); }
