@@ -94,9 +94,7 @@ namespace CalleRix
         {
             using (var diary = new Diary())
             {
-                string window = Diary.Run("xdotool", "search --sync --name \"^My Journal Diary$\"");
-                Diary.Run("xdotool", "windowfocus --sync " + window);
-                Diary.Run("xdotool", "key alt+Left");
+                Diary.Press("My Journal Diary", "alt+Left");
                 Assert.Equal("if(window.SOLVERENHandleBack)window.SOLVERENHandleBack()", diary.Next());
             }
         }
