@@ -97,9 +97,6 @@ namespace CalleRix
 
         async Task Initialize()
         {
-            // The profile is locked down before the WebView2 data folder is created inside it, so
-            // that folder inherits the restricted rules.
-            ProtectProfile(profile);
             try
             {
                 // A missing file or folder is an IOException, which leaves the reminder unset. An
@@ -111,6 +108,9 @@ namespace CalleRix
             }
             try
             {
+                // The profile is locked down before the WebView2 data folder is created inside it, so
+                // that folder inherits the restricted rules.
+                ProtectProfile(profile);
                 var env = await CoreWebView2Environment.CreateAsync(
                     null, Path.Combine(profile, "VaultProfile"));
                 await web.EnsureCoreWebView2Async(env);
@@ -635,7 +635,7 @@ namespace CalleRix
             var today = now.ToString("yyyy-MM-dd");
             // A 15-second timer hits each minute about four times. lastNotice limits the notice to
             // once per calendar day.
-            if (now.ToString("HH:mm") == reminder && lastNotice != today)
+            if (now.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture) == reminder && lastNotice != today)
             {
                 lastNotice = today;
                 notification.ShowBalloonTip(10000, "A moment for your diary",

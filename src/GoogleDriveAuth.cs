@@ -101,7 +101,7 @@ namespace CalleRix
                     object user, value;
                     // An empty requestedEmail accepts any account. Otherwise the Drive email must
                     // match, ignoring case. Throwing here leaves account null, so nothing is
-                    // written to disk.
+                    // written to disk, and Authorize drops the new tokens.
                     if (!data.TryGetValue("user", out user) || !((Dictionary<string, object>)user).TryGetValue("emailAddress", out value) || string.IsNullOrEmpty(value as string) || (!String.IsNullOrEmpty(requestedEmail) && !string.Equals(value as string, requestedEmail, StringComparison.OrdinalIgnoreCase))) throw new InvalidOperationException("Choose the Google Drive account matching your verified Premium email.");
                     account = (string)value;
                     // Saving only happens after the account is confirmed.
@@ -279,7 +279,7 @@ namespace CalleRix
                     accessToken = refreshToken = account = null;
                     authorizedScope = false;
                     await Exchange(new Dictionary<string, string>{{"grant_type","authorization_code"},{"code",incoming},{"redirect_uri",redirect},{"code_verifier",verifier}});
-                    await BindAccount(accountEmail);
+                    try { await BindAccount(accountEmail); } catch { accessToken = refreshToken = null; throw; }
                     return accessToken;
                 }
                 finally { listener.Stop(); }

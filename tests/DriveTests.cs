@@ -56,6 +56,9 @@ namespace CalleRix
                 Assert.Equal(Diary.Reply("6", "null", "\"Choose the Google Drive account matching your verified Premium email.\""),
                     diary.Ask(Authorize("6", true, false, "other@example.com")));
                 Assert.False(File.Exists(Session(diary)));
+                // The rejected account's tokens are not kept for a later silent call.
+                Assert.Equal(Diary.Reply("7", "null", "\"Connect Google Drive once to enable automatic reconnection.\""),
+                    diary.Ask(Authorize("7", false, false, "other@example.com")));
             }
         }
 
