@@ -577,11 +577,11 @@ namespace CalleRix
                 }
                 return names;
             }
-            string file2 = Read(request, "file");
+            string snapshot = Read(request, "file");
             // The pattern is anchored at both ends and allows only letters, digits, underscore and
             // hyphen before ".json". No separator or ".." can reach Path.Combine.
-            if (!Regex.IsMatch(file2, SnapshotName)) { throw new InvalidOperationException("Invalid snapshot name."); }
-            string path = Path.Combine(folder, file2);
+            if (!Regex.IsMatch(snapshot, SnapshotName)) { throw new InvalidOperationException("Invalid snapshot name."); }
+            string path = Path.Combine(folder, snapshot);
             if (action == "syncFolderRead")
             {
                 using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
