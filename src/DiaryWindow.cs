@@ -71,7 +71,7 @@ namespace CalleRix
                 }
                 try
                 {
-                    if ((object)web.CoreWebView2 != null)
+                    if (web.CoreWebView2 != null)
                     {
                         await web.ExecuteScriptAsync(
                             "window.dispatchEvent(new Event('solveren-app-background'))");
@@ -650,7 +650,7 @@ namespace CalleRix
             if (IsDisposed) { return; }
             Action deliver = () =>
             {
-                if ((object)web.CoreWebView2 != null)
+                if (web.CoreWebView2 != null)
                 {
                     web.CoreWebView2.PostWebMessageAsJson(json.Serialize(message));
                 }
